@@ -122,9 +122,9 @@ namespace WiimoteLib
                 if (i == names.Length - 1 && index < 0)
                 {
                     object value = Convert.ChangeType(parts[1], field.FieldType, CultureInfo.InvariantCulture);
-                    bool plugged = path == "Extension" && !value.Equals(state.Extension);
+                    bool extensionChanged = path == "Extension" && !value.Equals(state.Extension);
                     field.SetValue(target, value);
-                    if (plugged && WiimoteExtensionChanged != null)
+                    if (extensionChanged && WiimoteExtensionChanged != null)
                         WiimoteExtensionChanged(this, new WiimoteExtensionChangedEventArgs { Inserted = state.Extension });
                     return;
                 }
