@@ -112,6 +112,12 @@ namespace WiimoteUDPMonitor
         /// </summary>
         static float threshold = 0.001f;
 
+        /// <summary>
+        /// Set once the listener has answered the greeting. Reports before that send nothing and
+        /// leave the last values sent as they are, so the next report after it sends them.
+        /// </summary>
+        static volatile bool handshakeDone = false;
+
         static void Main(string[] args)
         {
             // Handlers are attached before Connect so that no report arriving during connection is
@@ -134,7 +140,7 @@ namespace WiimoteUDPMonitor
             EndPoint Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
 
             string welcome = "I HAS MANY DATAS. U WANT?";
-            outData = Encoding.ASCII.GetBytes(welcome);
+            byte[] welcomeData = Encoding.ASCII.GetBytes(welcome);
 
             int recv = 0;
             int attempts = 0;
@@ -155,7 +161,7 @@ namespace WiimoteUDPMonitor
                 {
                     // The greeting is sent again on every pass. ReceiveFrom then blocks until a
                     // datagram arrives, because no timeout is set.
-                    server.SendTo(outData, outData.Length, SocketFlags.None, serverEp);
+                    server.SendTo(welcomeData, welcomeData.Length, SocketFlags.None, serverEp);
                     Console.WriteLine("Sent");
                     // 512 bytes, so that a normal reply fits. Longer datagrams raise the 10040
                     // case below.
@@ -188,6 +194,7 @@ namespace WiimoteUDPMonitor
                 }
 
             }
+            handshakeDone = true;
 
 
             // Keeps the process alive. From here on, all sending happens on the WiimoteLib event
@@ -211,13 +218,15 @@ namespace WiimoteUDPMonitor
         }
 
         /// <summary>
-        /// Runs for every report from the remote. Each block compares one input group with the last
-        /// values sent and sends a single line when it differs. Formats: "&lt;sensor 0-3&gt;
-        /// &lt;found&gt; &lt;x&gt; &lt;y&gt;", "a x y z", "b" with eleven 0/1 flags, "n x y z", "j
-        /// x y c z", "c" with thirteen 0/1 flags, and "t l r".
+        /// Runs for every report from the remote once the handshake is done. Each block compares
+        /// one input group with the last values sent and sends a single line when it differs.
+        /// Formats: "&lt;sensor 0-3&gt; &lt;found&gt; &lt;x&gt; &lt;y&gt;", "a x y z", "b" with
+        /// eleven 0/1 flags, "n x y z", "j x y c z", "c" with thirteen 0/1 flags, and "t l r".
         /// </summary>
         static void wm_OnWiimoteChanged(object sender, WiimoteChangedEventArgs args)
         {
+            if (!handshakeDone)
+                return;
             WiimoteState ws = args.WiimoteState;
             string output;
 
@@ -233,8 +242,7 @@ namespace WiimoteUDPMonitor
                 output = String.Format("0 {0} {1} {2}", found1, x1, y1);
                 outData = Encoding.ASCII.GetBytes(output);
 
-                // Shares the socket and outData with every other block, and with the handshake
-                // loop if reports arrive before it ends.
+                // Shares the socket and outData with every other block.
                 server.SendTo(outData, outData.Length, SocketFlags.None, serverEp);
             }
 

@@ -96,6 +96,8 @@ namespace WiimoteUDPMonitor.Tests
         public void GreetingRepeatsUntilTheRightReplyThenDataFollows()
         {
             WaitForConsole("Broadcasting presence to IP127.0.0.1 port 9050");
+            // A report before the handshake ends must not take the greeting's place.
+            Report("ButtonState.A=True");
             Reply("NO");
             Assert.Equal(Greeting, Next());
             WaitForConsole("Received message: NO");
