@@ -31,7 +31,7 @@ namespace WiimoteUDPMonitor
         /// must send its reply to the second port.
         /// </summary>
         static IPEndPoint serverIpep = new IPEndPoint(IPAddress.Parse(serverIP), serverPort);
-        static EndPoint serverEp = (EndPoint)serverIpep;
+        static EndPoint serverEp = serverIpep;
 
         static Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
@@ -132,12 +132,11 @@ namespace WiimoteUDPMonitor
 
             Socket recieveSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(serverIP), listenPort);
-            EndPoint everything = (EndPoint)ipep;
-            recieveSocket.Bind(everything);
+            recieveSocket.Bind(ipep);
 
             // Filled in by ReceiveFrom with the sender's address. It is never checked, so any
             // sender on the port can complete the handshake.
-            EndPoint Remote = (EndPoint)(new IPEndPoint(IPAddress.Any, 0));
+            EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
 
             string welcome = "I HAS MANY DATAS. U WANT?";
             byte[] welcomeData = Encoding.ASCII.GetBytes(welcome);
