@@ -162,8 +162,8 @@ namespace WiimoteUDPMonitor
                     // datagram arrives, because no timeout is set.
                     server.SendTo(welcomeData, welcomeData.Length, SocketFlags.None, serverEp);
                     Console.WriteLine("Sent");
-                    // 512 bytes, so that a normal reply fits. Longer datagrams raise the 10040
-                    // case below.
+                    // 512 bytes, so that a normal reply fits. Longer datagrams raise the
+                    // MessageSize case below.
                     inData = new byte[512];
                     recv = recieveSocket.ReceiveFrom(inData, ref Remote);
 
@@ -173,12 +173,12 @@ namespace WiimoteUDPMonitor
                 }
                 catch(SocketException sc)
                 {
-                    // Error 10054 means an earlier send was refused because nothing was listening
-                    // on the server port. It is treated as no reply, so the loop waits one second
-                    // and tries again.
-                    if (sc.ErrorCode == 10054)
+                    // ConnectionReset means an earlier send was refused because nothing was
+                    // listening on the server port. It is treated as no reply, so the loop waits one
+                    // second and tries again.
+                    if (sc.ErrorCode == (int)SocketError.ConnectionReset)
                         recv = 0;
-                    else if (sc.ErrorCode == 10040)
+                    else if (sc.ErrorCode == (int)SocketError.MessageSize)
                     {
                         Console.WriteLine("Error receiving packet / no packet received");
                         recv = 0;
