@@ -30,8 +30,7 @@ namespace WiimoteUDPMonitor
         /// Messages go to port 9050, while handshake replies are read on port 9051; the listener
         /// must send its reply to the second port.
         /// </summary>
-        static IPEndPoint serverIpep = new IPEndPoint(IPAddress.Parse(serverIP), serverPort);
-        static EndPoint serverEp = serverIpep;
+        static EndPoint serverEp = new IPEndPoint(IPAddress.Parse(serverIP), serverPort);
 
         static Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
